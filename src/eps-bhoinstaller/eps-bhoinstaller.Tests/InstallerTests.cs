@@ -174,6 +174,15 @@ namespace EpsBHOInstaller.Tests
         }
 
         [Fact]
+        public void MissingPluginPackageShowsErrorAndInstallsNothing()
+        {
+            File.Delete(bhoInstaller);
+            Register(UNINSTALL, BHO_DISPLAY_NAME, "Ministry of Internal Affairs and Communications", "1.2.0.0");
+            Assert.Equal(new[] { "エラー" }, AnswerBoxes(() => NewInstaller(false).execInstall()));
+            Assert.Empty(MsiexecLog());
+        }
+
+        [Fact]
         public void InstalledVersionNeedsNameAndPublisher()
         {
             Register(UNINSTALL, BHO_DISPLAY_NAME, "Digital Agency, Government of Japan", "1.2.0.0");

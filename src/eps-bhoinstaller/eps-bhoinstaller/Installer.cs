@@ -32,6 +32,7 @@ namespace EpsBHOInstaller
             if (!File.Exists(bhoInstallerPath))
             {
                 MessageBox.Show("インストールに必要なファイルが見つかりません。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
            
 
