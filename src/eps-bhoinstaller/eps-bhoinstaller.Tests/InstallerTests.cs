@@ -148,10 +148,12 @@ namespace EpsBHOInstaller.Tests
             Assert.Equal(new[] { $"msiexec /i {bhoInstaller} REINSTALL=ALL REINSTALLMODE=vomus" }, RunProgram());
         }
 
-        [Fact]
-        public void UpToDatePluginOnlyNotifies()
+        [Theory]
+        [InlineData("1.2.0.1")]
+        [InlineData("1.10.0.0")]
+        public void UpToDatePluginOnlyNotifies(string installedVersion)
         {
-            Register(UNINSTALL, BHO_DISPLAY_NAME, "Ministry of Internal Affairs and Communications", "1.2.0.1");
+            Register(UNINSTALL, BHO_DISPLAY_NAME, "Ministry of Internal Affairs and Communications", installedVersion);
             Assert.Equal(new[] { "通知" }, AnswerBoxes(() => NewInstaller(false).execInstall()));
             Assert.Empty(MsiexecLog());
         }

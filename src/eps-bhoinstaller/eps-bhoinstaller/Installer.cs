@@ -63,8 +63,8 @@ namespace EpsBHOInstaller
             }
 
             //登録済のバージョンと比較
-            bool bhoInstallFlag = bhoDiaplayVersion.CompareTo(installedBhoVersian) > 0;                                        //bhoインストールフラグ: 新しいバージョンならtrue
-            bool ebidInstallFlagNew = ebidInstallFlag && ebidDiaplayVersion.CompareTo(installedEbidVersian) > 0;               //ebidインストールフラグ: 新しいバージョンならtrue
+            bool bhoInstallFlag = isNewerVersion(bhoDiaplayVersion, installedBhoVersian);                                        //bhoインストールフラグ: 新しいバージョンならtrue
+            bool ebidInstallFlagNew = ebidInstallFlag && isNewerVersion(ebidDiaplayVersion, installedEbidVersian);               //ebidインストールフラグ: 新しいバージョンならtrue
 
             //新しいバージョンがない場合は何もせずに終了
             if (!bhoInstallFlag && !ebidInstallFlagNew)
@@ -88,6 +88,20 @@ namespace EpsBHOInstaller
                 result = execInstaller(ebidInstallerPath, false);
             }
 
+        }
+
+        /// <summary>
+        /// バージョンを比較する。数値のバージョンとして読めないときは文字列で比較する。
+        /// </summary>
+        /// <returns>versionがinstalledVersionより新しいならtrue</returns>
+        private bool isNewerVersion(string version, string installedVersion)
+        {
+            Version newVersion, oldVersion;
+            if (Version.TryParse(version, out newVersion) && Version.TryParse(installedVersion, out oldVersion))
+            {
+                return newVersion.CompareTo(oldVersion) > 0;
+            }
+            return version.CompareTo(installedVersion) > 0;
         }
 
         /// <summary>
